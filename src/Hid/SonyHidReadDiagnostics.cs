@@ -894,8 +894,8 @@ public sealed class SonyHidReadDiagnostics : IDisposable
     {
         var hid = Status();
         return mouseEngine.Start(
-            hidEnabled: hid.HidEnabled && hid.ReadLoopRunning && !hid.Stale,
-            hasReport: ParsedState() != null);
+            hidReady: hid.HidEnabled && hid.ReadLoopRunning && !hid.Stale,
+            reportReady: ParsedState() != null);
     }
 
     public ControllerMouseStatus MouseSetSettings(ControllerMouseSettings settings)
@@ -1045,7 +1045,7 @@ public sealed class SonyHidReadDiagnostics : IDisposable
                         mouseEngine.Update(parsed, readLoopRunning && !disconnectSuspected);
                         inputRouterUpdate = inputRouter.Update(
                             parsed,
-                            timestamp: lastReportAt ?? Now(),
+                            reportTimestamp: lastReportAt ?? Now(),
                             reportAgeMs: CurrentReportAgeUnsafe() ?? 0);
                         // Input state events are throttled to one per 33 ms (about 30 per second),
                         // however fast reports arrive. Action and reset events still go out on
