@@ -307,6 +307,9 @@ public sealed class SonyHidReadDiagnostics : IDisposable
                 CancelReconnectUnsafe();
             }
 
+            // Bumping the generation here makes the read loop drop a report that completes before
+            // the token is cancelled, so no update follows the resets below.
+            readGeneration += 1;
             oldTask = readTask;
             oldWatchdog = watchdogTask;
             oldCancellation = cancellation;
