@@ -45,7 +45,7 @@ public sealed class ControllerInputStateEvent
     public long? SinkInvokedAt { get; set; }
 
     [JsonPropertyName("sidecarWriteStartedAt")]
-    public long SidecarWriteStartedAt { get; set; }
+    public long? SidecarWriteStartedAt { get; set; }
 
     [JsonPropertyName("jsonWrittenAt")]
     public long? JsonWrittenAt { get; set; }

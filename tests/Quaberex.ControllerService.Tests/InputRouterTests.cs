@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Quaberex.ControllerService.Runtime.Input;
 using Quaberex.ControllerService.Runtime.Parsing;
 
@@ -82,6 +83,8 @@ public class InputRouterTests
         Assert.Equal((70, 128), (state.Sticks.LX, state.Sticks.LY));
         Assert.Equal("left", state.Sticks.LeftStickDirection);
         Assert.Equal((193, 9), (state.Triggers.L2, state.Triggers.R2));
+        // A stage that has not run yet is null in the JSON, not 0.
+        Assert.Contains("\"sidecarWriteStartedAt\":null", JsonSerializer.Serialize(state));
 
         // Hysteresis: a held direction stays until the stick comes back inside 32 of center.
         Update(router, Reports.Parsed(Reports.DualSense(lx: 90)));
