@@ -276,8 +276,8 @@ public sealed partial class ControllerDeviceDiscovery
         // The path is upper-cased before hashing so paths differing only in case give the same
         // hash.
         var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(devicePath.ToUpperInvariant()));
-        // DigcfDeviceInterface is 0x10, so the hash is cut to its first 16 hex characters.
-        return Convert.ToHexString(bytes)[..(DigcfDeviceInterface)].ToLowerInvariant();
+        // The hash is cut to its first 16 hex characters.
+        return Convert.ToHexString(bytes)[..16].ToLowerInvariant();
     }
 
     private static bool IsVerboseDebugEnabled()
