@@ -96,9 +96,9 @@ public sealed class DualSenseInputReportParser {
     /// nothing fits, where indexing can throw IndexOutOfRangeException.
     /// </summary>
     private static NormalizedControllerState ParseKnownLayout(string controllerType, string transport, ReadOnlySpan<byte> report, DualSenseReportLayout layout) {
-        var buttonCross = report[layout.ButtonOffset];
-        var buttonFace = report[layout.ButtonOffset + 1];
-        var buttonPs = report[layout.ButtonOffset + 2];
+        var buttons = report[layout.ButtonOffset];
+        var buttons2 = report[layout.ButtonOffset + 1];
+        var buttons3 = report[layout.ButtonOffset + 2];
         // A simplified 0x01 report over a non-USB transport carries a static marker
         // at the battery offset rather than a real charge value.
         var unreliableStaticBatteryRegion = report[0] == 0x01 && transport != "Usb";
@@ -108,21 +108,21 @@ public sealed class DualSenseInputReportParser {
             ReportId = $"0x{report[0]:X2}",
             ReportLength = report.Length,
             Buttons = new NormalizedButtons {
-                Dpad = DpadName(buttonCross & 0x0F),
-                Square = (buttonCross & 0x10) != 0,
-                Cross = (buttonCross & 0x20) != 0,
-                Circle = (buttonCross & 0x40) != 0,
-                Triangle = (buttonCross & 0x80) != 0,
-                L1 = (buttonFace & 0x01) != 0,
-                R1 = (buttonFace & 0x02) != 0,
-                L2Button = (buttonFace & 0x04) != 0,
-                R2Button = (buttonFace & 0x08) != 0,
-                Create = (buttonFace & 0x10) != 0,
-                Options = (buttonFace & 0x20) != 0,
-                L3 = (buttonFace & 0x40) != 0,
-                R3 = (buttonFace & 0x80) != 0,
-                Ps = (buttonPs & 0x01) != 0,
-                TouchpadButton = (buttonPs & 0x02) != 0
+                Dpad = DpadName(buttons & 0x0F),
+                Square = (buttons & 0x10) != 0,
+                Cross = (buttons & 0x20) != 0,
+                Circle = (buttons & 0x40) != 0,
+                Triangle = (buttons & 0x80) != 0,
+                L1 = (buttons2 & 0x01) != 0,
+                R1 = (buttons2 & 0x02) != 0,
+                L2Button = (buttons2 & 0x04) != 0,
+                R2Button = (buttons2 & 0x08) != 0,
+                Create = (buttons2 & 0x10) != 0,
+                Options = (buttons2 & 0x20) != 0,
+                L3 = (buttons2 & 0x40) != 0,
+                R3 = (buttons2 & 0x80) != 0,
+                Ps = (buttons3 & 0x01) != 0,
+                TouchpadButton = (buttons3 & 0x02) != 0
             },
             Sticks = new NormalizedSticks {
                 LX = report[layout.StickOffset],
