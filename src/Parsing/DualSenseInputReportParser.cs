@@ -280,9 +280,8 @@ public sealed class DualSenseInputReportParser {
     }
 
     public static NormalizedTouchpadState ParseTouchpad(ReadOnlySpan<byte> report) {
-        // With the fixed 0x01 contact offset, 37 bytes is exactly enough for the primary contact
-        // (33 + 4).
-        return ParseTouchpad(report, DualSenseTouchContactOffset, report.Length >= 37 ? "low" : "none");
+        // With the fixed 0x01 contact offset, this is exactly enough for the primary contact.
+        return ParseTouchpad(report, DualSenseTouchContactOffset, report.Length >= DualSenseTouchContactOffset + TouchContactLength ? "low" : "none");
     }
 
     public static NormalizedTouchpadState ParseTouchpad(ReadOnlySpan<byte> report, int contactOffset, string parserConfidence) {
