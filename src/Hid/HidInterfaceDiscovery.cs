@@ -61,8 +61,8 @@ public sealed class HidInterfaceDiscovery
     /// </summary>
     public HidInterfaceInfo? FindInterface(string interfaceId) => EnumerateInterfacePaths()
         .Select((item, index) => CreateInfo(item.Path, index, probeRead: false))
-        .FirstOrDefault(item => string.Equals(item.Item1.Id, interfaceId, StringComparison.OrdinalIgnoreCase))
-        .Item1;
+        .FirstOrDefault(item => string.Equals(item.Info.Id, interfaceId, StringComparison.OrdinalIgnoreCase))
+        .Info;
 
     public IReadOnlyList<HidInterfaceInfo> Caps(string? interfaceId)
     {
@@ -76,15 +76,15 @@ public sealed class HidInterfaceDiscovery
     {
         var target = EnumerateInterfacePaths()
             .Select((item, index) => CreateInfo(item.Path, index, probeRead: false))
-            .FirstOrDefault(item => string.Equals(item.Item1.Id, interfaceId, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(item => string.Equals(item.Info.Id, interfaceId, StringComparison.OrdinalIgnoreCase));
         // When no id matches, FirstOrDefault yields a default tuple whose path is null, and that
         // path check catches the miss.
-        if (string.IsNullOrWhiteSpace(target.Item2))
+        if (string.IsNullOrWhiteSpace(target.Path))
         {
             throw new InvalidOperationException($"Interface HID nao encontrada: {interfaceId}.");
         }
 
-        return await TracePathAsync(target.Item1, target.Item2, durationMs, cancellationToken);
+        return await TracePathAsync(target.Info, target.Path, durationMs, cancellationToken);
     }
 
     public async Task<object> TraceAllAsync(int durationMs, CancellationToken cancellationToken)
@@ -94,7 +94,7 @@ public sealed class HidInterfaceDiscovery
             .ToArray();
         // All interfaces are traced at once, each on its own handle. The quiet variant turns a
         // failure into a warning entry, so one unopenable interface does not fault WhenAll.
-        var traces = await Task.WhenAll(pairs.Select(item => TracePathQuietlyAsync(item.Item1, item.Item2, durationMs, cancellationToken)));
+        var traces = await Task.WhenAll(pairs.Select(item => TracePathQuietlyAsync(item.Info, item.Path, durationMs, cancellationToken)));
         var best = traces
             .Where(trace => trace.ContainsTouchpadCandidate)
             .OrderByDescending(trace => CandidateScore(trace.TouchpadCandidateOffsets))
@@ -111,7 +111,7 @@ public sealed class HidInterfaceDiscovery
 
     private IReadOnlyList<HidInterfaceInfo> EnumerateInterfaces(bool probeRead) =>
         EnumerateInterfacePaths()
-            .Select((item, index) => CreateInfo(item.Path, index, probeRead).Item1)
+            .Select((item, index) => CreateInfo(item.Path, index, probeRead).Info)
             .ToArray();
 
     private static async Task<HidInterfaceTraceResult> TracePathQuietlyAsync(HidInterfaceInfo info, string path, int durationMs, CancellationToken cancellationToken)
@@ -461,7 +461,7 @@ public sealed class HidInterfaceDiscovery
         return paths.ToArray();
     }
 
-    private static (HidInterfaceInfo, string) CreateInfo(string path, int index, bool probeRead)
+    private static (HidInterfaceInfo Info, string Path) CreateInfo(string path, int index, bool probeRead)
     {
         var info = ControllerDeviceDiscovery.FromDevicePath(path, IsVerboseDebugEnabled())
             ?? throw new InvalidOperationException("Device path sem VID/PID.");
@@ -632,8 +632,8 @@ public sealed class HidInterfaceDiscovery
             return 0;
         }
 
-        var properties = candidates[0].GetType().GetProperty("score");
-        var value = properties?.GetValue(candidates[0]);
+        var property = candidates[0].GetType().GetProperty("score");
+        var value = property?.GetValue(candidates[0]);
         return value is int score ? score : 0;
     }
 
@@ -648,8 +648,8 @@ public sealed class HidInterfaceDiscovery
             return null;
         }
 
-        var properties = candidates[0].GetType().GetProperty("offset");
-        var value = properties?.GetValue(candidates[0]);
+        var property = candidates[0].GetType().GetProperty("offset");
+        var value = property?.GetValue(candidates[0]);
         return value is int offset ? offset : null;
     }
 
