@@ -549,7 +549,6 @@ public sealed class SonyHidReadDiagnostics : IDisposable
             return false;
         }
         // Only re-arm while the controller is still sending the reduced 0x01 report.
-        var lastReport = this.lastReport;
         if (lastReport is null || lastReport.Length == 0 || lastReport[0] != 0x01)
         {
             return false;
@@ -610,7 +609,7 @@ public sealed class SonyHidReadDiagnostics : IDisposable
         string? writeError = null;
         var writeSent = false;
         var featureReadOk = false;
-        string? featureProbe = null;
+        string? featureReadError = null;
 
         try
         {
@@ -636,12 +635,12 @@ public sealed class SonyHidReadDiagnostics : IDisposable
                 featureReadOk = HidD_GetFeature(handle, probe, (uint)probe.Length);
                 if (!featureReadOk)
                 {
-                    featureProbe = new Win32Exception(Marshal.GetLastWin32Error()).Message;
+                    featureReadError = new Win32Exception(Marshal.GetLastWin32Error()).Message;
                 }
             }
             catch (Exception featureException)
             {
-                featureProbe = featureException.Message;
+                featureReadError = featureException.Message;
             }
 
             // The buffer size equals the report length, so the whole report goes to the device in
@@ -698,7 +697,7 @@ public sealed class SonyHidReadDiagnostics : IDisposable
             BytesWritten = bytesWritten,
             WriteError = writeError,
             FeatureReadOk = featureReadOk,
-            FeatureReadError = featureProbe,
+            FeatureReadError = featureReadError,
             ReportIdBeforeWrite = reportIdBeforeWrite,
             ReportIdAfterWrite = reportIdAfterWrite,
             ReportLengthAfterWrite = reportLengthAfterWrite,
@@ -725,7 +724,7 @@ public sealed class SonyHidReadDiagnostics : IDisposable
             {
                 "DualSense" or "DualSenseEdge" => DualSenseInputReportParser.PeekBatteryOffset(lastReport[0]),
                 "DualShock4" => Ds4InputReportParser.PeekBatteryOffset(lastReport[0]),
-                _ => (int?)null
+                _ => null
             };
             return new HidBatteryDebug
             {
