@@ -93,9 +93,9 @@ public sealed class ControllerInputRouter
                 waitingForNeutralSince ??= now;
                 // After NeutralTimeoutMs (default 4000) the router arms anyway, so a drifting
                 // stick or stuck button cannot block input forever.
-                var arrivedAfterSidecarStart = now - waitingForNeutralSince.Value >= NeutralTimeoutMs;
+                var neutralTimedOut = now - waitingForNeutralSince.Value >= NeutralTimeoutMs;
                 var isNeutral = desired.Count == 0 && IsNeutral(state);
-                if (isNeutral || arrivedAfterSidecarStart)
+                if (isNeutral || neutralTimedOut)
                 {
                     // Neutral must be continuous: any non-neutral report below resets the streak.
                     // With the default 150 ms, arming happens on the first neutral report at least
@@ -115,7 +115,7 @@ public sealed class ControllerInputRouter
                         // pressed only from the next report.
                         return new ControllerInputRouterUpdate
                         {
-                            ResetEvent = CreateResetEvent(arrivedAfterSidecarStart && !isNeutral
+                            ResetEvent = CreateResetEvent(neutralTimedOut && !isNeutral
                                 ? "neutral armed (timeout)"
                                 : "neutral armed", Array.Empty<string>()),
                         };
