@@ -12,7 +12,7 @@ public sealed class ControllerInputActionEvent
     public string Type { get; init; } = "controller_input_action";
 
     [JsonPropertyName("source")]
-    public string Source { get; init; } = "native-ds4-service";
+    public string Source { get; init; } = ControllerInputRouter.Source;
 
     [JsonPropertyName("sequence")]
     public long Sequence { get; init; }
